@@ -25,7 +25,7 @@ public class PatchManifest
 }
 public class PatcherForm : Form
 {
-    private const string BaseUrl = "https://patch-server.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("PATCH_SERVER_URL") ?? "https://patch-server.example";
     private readonly Label title;
     private readonly Label status;
     private readonly Label detail;
@@ -196,7 +196,7 @@ public class PatcherForm : Form
         {
             client.Encoding = Encoding.UTF8;
             // The tick count makes every request URL unique, so a cached manifest is not reused.
-            json = client.DownloadString("https://patch-server.example/patch/manifest.json?" + DateTime.UtcNow.Ticks);
+            json = client.DownloadString(BaseUrl + "/patch/manifest.json?" + DateTime.UtcNow.Ticks);
         }
         manifest = new JavaScriptSerializer().Deserialize<PatchManifest>(json);
         // A manifest with no file list is treated as zero files and reports the game as current.
