@@ -15,7 +15,7 @@ public class PatcherTests : IDisposable
     private const int Port = 8766;
     private static readonly string Home = AppDomain.CurrentDomain.BaseDirectory;
     private readonly string served = Path.Combine(Path.GetTempPath(), "zenviza-" + Guid.NewGuid());
-    private readonly List<string> leftovers = new List<string> { "metin2client.exe" };
+    private readonly List<string> leftovers = new List<string> { "metin2client.exe", "stand-in.log" };
     private Process server, game;
 
     static PatcherTests()
@@ -80,6 +80,14 @@ public class PatcherTests : IDisposable
     private static Button ButtonOf(Form form, string text)
     {
         return form.Controls.OfType<Button>().Single(b => b.Text == text);
+    }
+
+    private static string WaitForLog()
+    {
+        string log = Path.Combine(Home, "stand-in.log");
+        for (int i = 0; i < 300 && !File.Exists(log); i++) { Application.DoEvents(); Thread.Sleep(50); }
+        Thread.Sleep(200);
+        return File.ReadAllText(log);
     }
 
     [Fact]
@@ -147,5 +155,27 @@ public class PatcherTests : IDisposable
         game = Process.Start(new ProcessStartInfo(copy, "60") { UseShellExecute = false });
         using (var form = Run())
             Assert.Equal("Güncelleme tamamlanamadı / Güncelleme için önce açık oyunu kapatın.", Status(form));
+    }
+
+    [Fact]
+    public void PlayStartsTheDownloadedGameAndCloses()
+    {
+        Directory.CreateDirectory(Path.Combine(served, "patch", "files"));
+        File.Copy(Path.Combine(Home, "GameStandIn.exe"), Path.Combine(served, "patch", "files", "metin2client.exe"));
+        Serve();
+        var form = Run();
+        Assert.Equal("Oyun güncel / 1 dosya güncellendi.", Status(form));
+        ButtonOf(form, "OYUNA BAŞLA").PerformClick();
+        Assert.Equal("metin2client.exe started in " + Home.TrimEnd('/'), WaitForLog().Trim());
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void SettingsStartsConfigExe()
+    {
+        File.Copy(Path.Combine(Home, "GameStandIn.exe"), Local("config.exe"), true);
+        using (var form = Run())
+            ButtonOf(form, "AYARLAR").PerformClick();
+        Assert.StartsWith("config.exe started in ", WaitForLog());
     }
 }
