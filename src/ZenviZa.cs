@@ -88,7 +88,8 @@ public class PatcherForm : Form
         };
         config.FlatAppearance.BorderColor = Color.FromArgb(65, 70, 80);
         config.SetBounds(350, 335, 120, 52);
-        config.Click += delegate { if (File.Exists("config.exe")) Process.Start("config.exe"); };
+        string configExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.exe");
+        config.Click += delegate { if (File.Exists(configExe)) Process.Start(new ProcessStartInfo(configExe) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }); };
         Controls.Add(config);
         Shown += delegate
         {
@@ -224,7 +225,7 @@ public class PatcherForm : Form
     {
         SetStatus("Güncelleme tamamlanamadı", error.Message, 0);
         // After a failure, Play is enabled only if a game executable already exists.
-        BeginInvoke(new Action(delegate { play.Enabled = File.Exists("metin2client.exe"); }));
+        BeginInvoke(new Action(delegate { play.Enabled = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "metin2client.exe")); }));
     }
     }
         private void StartGame()
@@ -233,14 +234,15 @@ public class PatcherForm : Form
             // executable.
             string exeName = manifest != null && !String.IsNullOrEmpty(manifest.gameExecutable) ?
                 manifest.gameExecutable : "metin2client.exe";
-            if (!File.Exists(exeName))
+            // The executable is looked for in the program folder, and started with it as the working
+            // directory, so the game is found and finds its files however the patcher was started.
+            string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
+            if (!File.Exists(exePath))
             {
                 MessageBox.Show("Oyun dosyası bulunamadı: " + exeName);
                 return;
             }
-            // The working directory is set to the program folder so the game finds its files
-            // however the patcher was started.
-            Process.Start(new ProcessStartInfo(exeName) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            Process.Start(new ProcessStartInfo(exePath) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
             Close();
         }
     }

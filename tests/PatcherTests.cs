@@ -25,6 +25,7 @@ public class PatcherTests : IDisposable
 
     public void Dispose()
     {
+        Environment.CurrentDirectory = Home;
         foreach (var process in new[] { server, game })
             if (process != null) { process.Kill(); process.WaitForExit(); }
         if (Directory.Exists(served)) Directory.Delete(served, true);
@@ -143,6 +144,7 @@ public class PatcherTests : IDisposable
             Assert.False(ButtonOf(form, "OYUNA BAŞLA").Enabled);
         }
         File.WriteAllText(Local("metin2client.exe"), "game");
+        Environment.CurrentDirectory = Path.GetTempPath();
         using (var form = Run())
             Assert.True(ButtonOf(form, "OYUNA BAŞLA").Enabled);
     }
@@ -163,9 +165,14 @@ public class PatcherTests : IDisposable
         Directory.CreateDirectory(Path.Combine(served, "patch", "files"));
         File.Copy(Path.Combine(Home, "GameStandIn.exe"), Path.Combine(served, "patch", "files", "metin2client.exe"));
         Serve();
+        Environment.CurrentDirectory = Path.GetTempPath();
         var form = Run();
         Assert.Equal("Oyun güncel / 1 dosya güncellendi.", Status(form));
+        // Closes a "not found" message box, which would otherwise wait for a click.
+        var closer = new System.Windows.Forms.Timer { Interval = 2000, Enabled = true };
+        closer.Tick += delegate { foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) box.Close(); };
         ButtonOf(form, "OYUNA BAŞLA").PerformClick();
+        closer.Dispose();
         Assert.Equal("metin2client.exe started in " + Home.TrimEnd('/'), WaitForLog().Trim());
         Assert.True(form.IsDisposed);
     }
@@ -174,8 +181,9 @@ public class PatcherTests : IDisposable
     public void SettingsStartsConfigExe()
     {
         File.Copy(Path.Combine(Home, "GameStandIn.exe"), Local("config.exe"), true);
+        Environment.CurrentDirectory = Path.GetTempPath();
         using (var form = Run())
             ButtonOf(form, "AYARLAR").PerformClick();
-        Assert.StartsWith("config.exe started in ", WaitForLog());
+        Assert.Equal("config.exe started in " + Home.TrimEnd('/'), WaitForLog().Trim());
     }
 }
