@@ -187,65 +187,65 @@ public class PatcherForm : Form
     private void UpdateClient()
     {
         try
-    {
-        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        // Files are not checked while the game is running, because the game holds them open.
-        if (Process.GetProcessesByName("metin2client").Length > 0)
-            throw new InvalidOperationException("Güncelleme için önce açık oyunu kapatın.");
-        string json;
-        using (var client = new WebClient())
         {
-            client.Encoding = Encoding.UTF8;
-            // The tick count makes every request URL unique, so a cached manifest is not reused.
-            json = client.DownloadString(BaseUrl + "/patch/manifest.json?" + DateTime.UtcNow.Ticks);
-        }
-        manifest = new JavaScriptSerializer().Deserialize<PatchManifest>(json);
-        // A manifest with no file list is treated as zero files and reports the game as current.
-        int total = manifest.files == null ? 0 : manifest.files.Count;
-        int changed = 0;
-        for (int i = 0; i < total; i++)
-        {
-            PatchFile file = manifest.files[i];
-            string path = SafeTarget(file.path);
-            SetStatus("Dosyalar kontrol ediliyor", file.path, total == 0 ? 100 : i * 100 / total);
-            // Size is compared before hashing so that most changed files are caught without
-            // reading them in full; the hash is computed only when the sizes match.
-            if (!File.Exists(path) || new FileInfo(path).Length != file.size ||
-                !string.Equals(HashFile(path), file.sha256, StringComparison.OrdinalIgnoreCase))
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            // Files are not checked while the game is running, because the game holds them open.
+            if (Process.GetProcessesByName("metin2client").Length > 0)
+                throw new InvalidOperationException("Güncelleme için önce açık oyunu kapatın.");
+            string json;
+            using (var client = new WebClient())
             {
-                Download(file, i, total);
-                changed++;
+                client.Encoding = Encoding.UTF8;
+                // The tick count makes every request URL unique, so a cached manifest is not reused.
+                json = client.DownloadString(BaseUrl + "/patch/manifest.json?" + DateTime.UtcNow.Ticks);
             }
-        }
-        SetStatus("Oyun güncel", changed == 0 ? "Tüm dosyalar hazır." : changed + " dosya güncellendi.", 100);
-        BeginInvoke(new Action(delegate
-        { play.Enabled = true; }));
-    }
-    catch (Exception error)
-    {
-        SetStatus("Güncelleme tamamlanamadı", error.Message, 0);
-        // After a failure, Play is enabled only if a game executable already exists.
-        BeginInvoke(new Action(delegate { play.Enabled = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "metin2client.exe")); }));
-    }
-    }
-        private void StartGame()
-        {
-            // Falls back to the default executable name when no manifest was loaded or it names no
-            // executable.
-            string exeName = manifest != null && !String.IsNullOrEmpty(manifest.gameExecutable) ?
-                manifest.gameExecutable : "metin2client.exe";
-            // The executable is looked for in the program folder, and started with it as the working
-            // directory, so the game is found and finds its files however the patcher was started.
-            string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
-            if (!File.Exists(exePath))
+            manifest = new JavaScriptSerializer().Deserialize<PatchManifest>(json);
+            // A manifest with no file list is treated as zero files and reports the game as current.
+            int total = manifest.files == null ? 0 : manifest.files.Count;
+            int changed = 0;
+            for (int i = 0; i < total; i++)
             {
-                MessageBox.Show("Oyun dosyası bulunamadı: " + exeName);
-                return;
+                PatchFile file = manifest.files[i];
+                string path = SafeTarget(file.path);
+                SetStatus("Dosyalar kontrol ediliyor", file.path, total == 0 ? 100 : i * 100 / total);
+                // Size is compared before hashing so that most changed files are caught without
+                // reading them in full; the hash is computed only when the sizes match.
+                if (!File.Exists(path) || new FileInfo(path).Length != file.size ||
+                    !string.Equals(HashFile(path), file.sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    Download(file, i, total);
+                    changed++;
+                }
             }
-            Process.Start(new ProcessStartInfo(exePath) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
-            Close();
+            SetStatus("Oyun güncel", changed == 0 ? "Tüm dosyalar hazır." : changed + " dosya güncellendi.", 100);
+            BeginInvoke(new Action(delegate { play.Enabled = true; }));
+        }
+        catch (Exception error)
+        {
+            SetStatus("Güncelleme tamamlanamadı", error.Message, 0);
+            // After a failure, Play is enabled only if a game executable already exists.
+            BeginInvoke(new Action(delegate { play.Enabled = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "metin2client.exe")); }));
         }
     }
+
+    private void StartGame()
+    {
+        // Falls back to the default executable name when no manifest was loaded or it names no
+        // executable.
+        string exeName = manifest != null && !String.IsNullOrEmpty(manifest.gameExecutable) ?
+            manifest.gameExecutable : "metin2client.exe";
+        // The executable is looked for in the program folder, and started with it as the working
+        // directory, so the game is found and finds its files however the patcher was started.
+        string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
+        if (!File.Exists(exePath))
+        {
+            MessageBox.Show("Oyun dosyası bulunamadı: " + exeName);
+            return;
+        }
+        Process.Start(new ProcessStartInfo(exePath) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+        Close();
+    }
+}
 
 internal static class Program
 {
